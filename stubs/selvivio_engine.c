@@ -5,21 +5,16 @@
  * and runs an identity network: each inference gives the image's bytes as floats in three
  * memory orders, "hwc", "cwh" and "chw". It logs one line per call once logging is set up.
  */
-#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/stat.h>
 #include <time.h>
+#include "selvivio_stub.h"
 
-enum { CM_SUCCESS, CM_ERROR, CM_FILE_DOES_NOT_EXIST, CM_INVALID_ARGUMENT, CM_INVALID_ACTIVATION_KEY,
-       CM_TIMEOUT, CM_ACTIVATION_FAILED, CM_CLOUD_TRACKING_UNAVAILABLE, CM_NOT_IMPLEMENTED };
 enum { CM_INTEL_PLUGIN, CM_UNIMPLEMENTED_PLUGIN };
-enum { CM_CPU, CM_GPU, CM_MYRIAD };
 enum { CM_LL_DEBUG = 1, CM_LL_INFO, CM_LL_WARNING, CM_LL_ERROR, CM_LL_FATAL };
 enum { CM_HWC, CM_CWH, CM_CHW };
 
-typedef struct { unsigned char *data; int32_t dataType, nWidth, nHeight, nChannels, nStride, imageLayout; } CM_Image;
 typedef struct { float *fpBuffer; int32_t nBufferSize, nWidth, nHeight, nChannels, bufferLayout; char *cLayerName; } CM_Buffer;
 typedef struct { CM_Buffer *buffers; int32_t nNumberOfOutputBuffers; } CM_OutputBuffer;
 typedef struct { int modelLoaded; } Engine;
@@ -40,12 +35,6 @@ static int logged(const char *function, int code)
             printf("%s %s %d\n", name, function, code);
     }
     return code;
-}
-
-static int is_file(const char *path)
-{
-    struct stat st;
-    return path && stat(path, &st) == 0 && S_ISREG(st.st_mode);
 }
 
 int cm_initialise_logging(int level, int32_t writeToConsole, const char *folder)
@@ -103,12 +92,9 @@ int cm_destroy_handle(Engine **handle)
 
 int cm_load_model(Engine *handle, int device, const char *pathToDNNModel)
 {
-    if (!is_file(pathToDNNModel))
-        return logged(__func__, CM_FILE_DOES_NOT_EXIST);
-    if (device != CM_CPU)
-        return logged(__func__, CM_INVALID_ARGUMENT);
-    handle->modelLoaded = 1;
-    return logged(__func__, CM_SUCCESS);
+    int code = check_model(device, pathToDNNModel);
+    handle->modelLoaded |= code == CM_SUCCESS;
+    return logged(__func__, code);
 }
 
 /* The identity network: the image's bytes as floats, in each of the three memory orders. */
@@ -119,7 +105,7 @@ static int infer(Engine *handle, CM_Image image, CM_OutputBuffer *output)
     memset(output, 0, sizeof *output);
     if (!handle->modelLoaded)
         return CM_ERROR;
-    if (!image.data || width < 1 || height < 1 || (channels != 1 && channels != 3))
+    if (!is_valid_image(image))
         return CM_INVALID_ARGUMENT;
     output->buffers = calloc(3, sizeof(CM_Buffer));
     output->nNumberOfOutputBuffers = 3;

@@ -11,16 +11,8 @@ namespace Selvivio.Tests
     /// <summary>
     /// Tests of the jobs of <see cref="Api"/> on the engine's stand-in, with files in a temporary folder.
     /// </summary>
-    public class EngineApiTests : IDisposable
+    public class EngineApiTests : InTemporaryFolder
     {
-        private readonly string folder = Directory.CreateDirectory(
-            Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(this.folder, true);
-        }
-
         /// <summary>
         /// A missing activation file prints the hint and throws; existing files are refused.
         /// </summary>
@@ -28,21 +20,11 @@ namespace Selvivio.Tests
         public void ActivationIsChecked()
         {
             string license = this.Touch("key.lic");
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                NativeException missing = Assert.Throws<NativeException>(
-                    () => new Api(Plugin.CM_INTEL_PLUGIN, license, Path.Combine(this.folder, "missing.cmkey")));
-                Assert.Equal(ReturnCode.CM_FILE_DOES_NOT_EXIST, missing.ReturnCode);
-                Assert.Contains("Activation key does not exist", output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-
+            NativeException missing = null;
+            string output = ConsoleOutputOf(() => missing = Assert.Throws<NativeException>(
+                () => new Api(Plugin.CM_INTEL_PLUGIN, license, Path.Combine(this.folder, "missing.cmkey"))));
+            Assert.Equal(ReturnCode.CM_FILE_DOES_NOT_EXIST, missing.ReturnCode);
+            Assert.Contains("Activation key does not exist", output);
             NativeException refused = Assert.Throws<NativeException>(
                 () => new Api(Plugin.CM_INTEL_PLUGIN, license, this.Touch("key.cmkey")));
             Assert.Equal(ReturnCode.CM_INVALID_ACTIVATION_KEY, refused.ReturnCode);
@@ -192,13 +174,6 @@ namespace Selvivio.Tests
                     }
                 }
             }
-        }
-
-        private string Touch(string name)
-        {
-            string path = Path.Combine(this.folder, name);
-            File.WriteAllText(path, "stand-in");
-            return path;
         }
     }
 }
