@@ -250,11 +250,13 @@ int cm_skel_update_tracking(Tracker *handle, CM_Image inputImage, Context *conte
             continue;
         Track *best = NULL;
         float bestIou = 0.3f;
-        for (int t = 0; t < context->numTracks; t++)
-            if (!context->tracks[t].matched && iou(&context->tracks[t], &box) >= bestIou) {
+        for (int t = 0; t < context->numTracks; t++) {
+            float overlap = context->tracks[t].matched ? 0 : iou(&context->tracks[t], &box);
+            if (overlap >= bestIou) {
                 best = &context->tracks[t];
-                bestIou = iou(best, &box);
+                bestIou = overlap;
             }
+        }
         if (best)
             box.id = best->id;
         else {
