@@ -111,8 +111,8 @@ static int infer(Engine *handle, CM_Image image, CM_OutputBuffer *output)
     output->nNumberOfOutputBuffers = 3;
     for (int layout = CM_HWC; layout <= CM_CHW; layout++) {
         CM_Buffer *buffer = &output->buffers[layout];
-        buffer->fpBuffer = malloc(sizeof(float) * width * height * channels);
         buffer->nBufferSize = sizeof(float) * width * height * channels;
+        buffer->fpBuffer = malloc(buffer->nBufferSize);
         buffer->nWidth = width;
         buffer->nHeight = height;
         buffer->nChannels = channels;

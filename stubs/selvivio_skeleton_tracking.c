@@ -76,7 +76,7 @@ static void add_skeleton(CM_SKEL_Buffer *buffer, const float *x, const float *y,
 }
 
 /* One skeleton per bright 4-connected region, in the order the regions' first pixels are met. */
-static int estimate(Tracker *handle, CM_Image image, int nNetworkHeight, CM_SKEL_Buffer *buffer)
+int cm_skel_estimate_keypoints(Tracker *handle, CM_Image image, int32_t nNetworkHeight, CM_SKEL_Buffer *buffer)
 {
     int width = image.nWidth, height = image.nHeight, channels = image.nChannels;
     memset(buffer, 0, sizeof *buffer);
@@ -96,7 +96,8 @@ static int estimate(Tracker *handle, CM_Image image, int nNetworkHeight, CM_SKEL
     for (int start = 0; start < width * height; start++) {
         if (seen[start] || brightness[start] < 128)
             continue;
-        /* head, left hand, right hand and feet as pixel indices; the centre from the sums */
+        /* The head is the first pixel met (topmost, then leftmost); the hands and feet are pixel
+           indices, found as the region is filled; the centre comes from the sums. */
         int head = start, left = start, right = start, feet = start, count = 0, top = 0;
         double sumX = 0, sumY = 0, sumBrightness = 0;
         seen[start] = 1;
@@ -108,8 +109,6 @@ static int estimate(Tracker *handle, CM_Image image, int nNetworkHeight, CM_SKEL
             sumX += x;
             sumY += y;
             sumBrightness += brightness[i];
-            if (y < head / width || (y == head / width && x < head % width))
-                head = i;
             if (x < left % width || (x == left % width && y < left / width))
                 left = i;
             if (x > right % width || (x == right % width && y < right / width))
@@ -134,11 +133,6 @@ static int estimate(Tracker *handle, CM_Image image, int nNetworkHeight, CM_SKEL
     return CM_SUCCESS;
 }
 
-int cm_skel_estimate_keypoints(Tracker *handle, CM_Image inputImage, int32_t nNetworkHeight, CM_SKEL_Buffer *inference)
-{
-    return estimate(handle, inputImage, nNetworkHeight, inference);
-}
-
 int cm_skel_release_buffer(CM_SKEL_Buffer *skeletonBuffer)
 {
     for (int i = 0; i < skeletonBuffer->numSkeletons; i++) {
@@ -160,7 +154,7 @@ int cm_skel_create_async_request_handle(Tracker *handle, Request **asyncRequestH
 int cm_skel_estimate_keypoints_start_async(Tracker *handle, Request *asyncRequestHandle, CM_Image inputImage, int32_t nNetworkHeight)
 {
     cm_skel_release_buffer(&asyncRequestHandle->result);
-    int code = estimate(handle, inputImage, nNetworkHeight, &asyncRequestHandle->result);
+    int code = cm_skel_estimate_keypoints(handle, inputImage, nNetworkHeight, &asyncRequestHandle->result);
     asyncRequestHandle->hasResult = code == CM_SUCCESS;
     return code;
 }

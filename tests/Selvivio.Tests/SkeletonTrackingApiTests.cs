@@ -175,9 +175,14 @@ namespace Selvivio.Tests
         /// </summary>
         private static string Expected(int x, int y, float confidence, int id)
         {
-            float[,] joints = { { x + 3, y }, { x, y + 3 }, { x + 4, (float)(y + (315.0 / 54)) }, { x + 8, y + 3 }, { x + 3, y + 13 } };
-            return id + ":" + string.Concat(Enumerable.Range(0, 5).Select(
-                j => string.Format(CultureInfo.InvariantCulture, " ({0:0.###},{1:0.###},{2:0.###})", joints[j, 0], joints[j, 1], confidence)));
+            double[] xs = { x + 3, x, x + 4, x + 8, x + 3 };
+            double[] ys = { y, y + 3, (float)(y + (315.0 / 54)), y + 3, y + 13 };
+            return Describe(new SkeletonApi.SkeletonKeypoints
+            {
+                listJoints = xs.Zip(ys, (jointX, jointY) => new SkeletonApi.Coordinate(jointX, jointY)).ToList(),
+                listConfidences = Enumerable.Repeat(confidence, 5).ToList(),
+                id = id,
+            });
         }
 
         private static string Describe(SkeletonApi.SkeletonKeypoints skeleton)
