@@ -168,6 +168,7 @@ namespace Selvivio
                     typeof(CM_Buffer));
                 buffers[index] = ConversionMethods.CopyToManaged(nativeBuffer);
             }
+            NativeMethods.cm_release_output_buffer(ref nativeOutbut);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Selvivio
         /// <param name="licenseKeyFile">Path/to/license key file.</param>
         /// <param name="activationKeyFile">Path/to/activation key file.</param>
         /// <returns>Selvivio return code <see cref="ReturnCode"/></returns>
-        [DllImport(dllName, CharSet = CharSet.Ansi)]
+        [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern ReturnCode cm_create_handle(out IntPtr handle, Plugin plugin, string licenseKeyFile, string activationKeyFile);
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Selvivio
         /// <param name="handle">A unique selvivio handle that identifies the library client.</param>
         /// <param name="asyncRequestHandle">A secondary handle needed for an async request.</param>
         /// <returns>Selvivio return code.<see cref="ReturnCode"/></returns>
-        [DllImport(dllName)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         internal static extern ReturnCode cm_create_async_inference_handle(
             CM_SafeHandle handle, out IntPtr asyncRequestHandle);
 

@@ -260,14 +260,23 @@ namespace Selvivio.SkeletonTracking
             if (pipelineID > 0)
             {
                 // skelBuffer is passed in and out, so the native call can update the same buffer
-                // that is copied out below.
-                ErrorHandler.Handle(
-                    SkeletonTrackingNativeMethods.cm_skel_update_tracking(
-                        this.Handle,
-                        imgWrapper.image,
-                        this.trackingHistorySkelBuffers[pipelineID].Handle,
-                        ref skelBuffer,
-                        forceCloudTracking));
+                // that is copied out below. If tracking fails, the buffer is released before the
+                // exception leaves.
+                try
+                {
+                    ErrorHandler.Handle(
+                        SkeletonTrackingNativeMethods.cm_skel_update_tracking(
+                            this.Handle,
+                            imgWrapper.image,
+                            this.trackingHistorySkelBuffers[pipelineID].Handle,
+                            ref skelBuffer,
+                            forceCloudTracking));
+                }
+                catch (NativeException)
+                {
+                    SkeletonTrackingNativeMethods.cm_skel_release_buffer(ref skelBuffer);
+                    throw;
+                }
             }
 
             // Copied into managed lists before the release, because the lists must outlive the
@@ -418,13 +427,22 @@ namespace Selvivio.SkeletonTracking
                 // tracking together with the awaited keypoints.
                 using (ImageDataWrapper image = new ImageDataWrapper(inputImage))
                 {
-                    ErrorHandler.Handle(
-                        SkeletonTrackingNativeMethods.cm_skel_update_tracking(
-                            this.Handle,
-                            image.image,
-                            this.trackingHistorySkelBuffers[pipelineID].Handle,
-                            ref skelBuffer,
-                            forceCloudTracking));
+                    try
+                    {
+                        ErrorHandler.Handle(
+                            SkeletonTrackingNativeMethods.cm_skel_update_tracking(
+                                this.Handle,
+                                image.image,
+                                this.trackingHistorySkelBuffers[pipelineID].Handle,
+                                ref skelBuffer,
+                                forceCloudTracking));
+                    }
+                    catch (NativeException)
+                    {
+                        // The awaited buffer is released before the exception leaves.
+                        SkeletonTrackingNativeMethods.cm_skel_release_buffer(ref skelBuffer);
+                        throw;
+                    }
                 }
             }
 

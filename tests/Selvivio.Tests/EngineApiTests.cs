@@ -82,11 +82,13 @@ namespace Selvivio.Tests
         }
 
         /// <summary>
-        /// A request's result is handed over once; the next wait times out. Disposing the request closes it.
+        /// A request's result is handed over once and its native buffers released; the next wait times out.
+        /// Disposing the request closes it.
         /// </summary>
         [Fact]
         public void AsyncRequestGivesTheSameBuffers()
         {
+            Api.InitialiseLogging(LogLevel.CM_LL_INFO, false, this.folder + "/");
             using (Api api = BehindActivation.Engine())
             using (Bitmap picture = Picture())
             {
@@ -96,6 +98,8 @@ namespace Selvivio.Tests
                 api.RequestInference(ref bitmap, ref request);
                 api.WaitForResult(ref request, 0, out Buffer[] buffers);
                 AssertImage(bitmap, buffers);
+                string log = Directory.GetFiles(this.folder, "selvivio_native_*.log").Single();
+                Assert.Contains("INFO cm_release_output_buffer 0", File.ReadAllText(log));
                 NativeException exception = Assert.Throws<NativeException>(
                     () => api.WaitForResult(ref request, 0, out buffers));
                 Assert.Equal(ReturnCode.CM_TIMEOUT, exception.ReturnCode);
