@@ -99,25 +99,25 @@ namespace Selvivio
             // block ends, after the native call has returned.
             using (ImageDataWrapper image = new ImageDataWrapper(inputImage))
             {
-                CM_OutputBuffer nativeOutbut = new CM_OutputBuffer();
+                CM_OutputBuffer nativeOutput = new CM_OutputBuffer();
                 /* Call the C library directly */
-                ErrorHandler.Handle(NativeMethods.cm_infer_and_get_result_sync(this.Handle, image.image, out nativeOutbut));
+                ErrorHandler.Handle(NativeMethods.cm_infer_and_get_result_sync(this.Handle, image.image, out nativeOutput));
                 // Every output buffer is copied into managed arrays before
                 // cm_release_output_buffer frees the native memory. The returned buffers therefore
                 // stay valid afterwards.
-                buffers = new Buffer[nativeOutbut.nNumberOfOutputBuffers];
-                for (int index = 0; index < nativeOutbut.nNumberOfOutputBuffers; index++)
+                buffers = new Buffer[nativeOutput.nNumberOfOutputBuffers];
+                for (int index = 0; index < nativeOutput.nNumberOfOutputBuffers; index++)
                 {
                     // Buffers lie back to back in native memory, and buffer i starts i *
                     // Marshal.SizeOf(CM_Buffer) bytes in. On 64-bit the struct is 40 bytes, so
                     // buffer 2 starts at byte 80.
                     CM_Buffer nativeBuffer = (CM_Buffer)Marshal.PtrToStructure(
-                        nativeOutbut.buffers + (index * Marshal.SizeOf(typeof(CM_Buffer))),
+                        nativeOutput.buffers + (index * Marshal.SizeOf(typeof(CM_Buffer))),
                         typeof(CM_Buffer));
                     buffers[index] = ConversionMethods.CopyToManaged(nativeBuffer);
                 }
                 // Frees the native result only after all buffers have been copied out.
-                NativeMethods.cm_release_output_buffer(ref nativeOutbut);
+                NativeMethods.cm_release_output_buffer(ref nativeOutput);
             }
         }
         
@@ -158,17 +158,17 @@ namespace Selvivio
         {
             // A timeout of 0 returns without waiting. A CM_TIMEOUT result surfaces as a
             // NativeException rather than as an empty array.
-            CM_OutputBuffer nativeOutbut = new CM_OutputBuffer();
-            ErrorHandler.Handle(NativeMethods.cm_wait_for_result(this.Handle, asyncRequestHandle, out nativeOutbut, timeout));
-            buffers = new Buffer[nativeOutbut.nNumberOfOutputBuffers];
-            for (int index = 0; index < nativeOutbut.nNumberOfOutputBuffers; index++)
+            CM_OutputBuffer nativeOutput = new CM_OutputBuffer();
+            ErrorHandler.Handle(NativeMethods.cm_wait_for_result(this.Handle, asyncRequestHandle, out nativeOutput, timeout));
+            buffers = new Buffer[nativeOutput.nNumberOfOutputBuffers];
+            for (int index = 0; index < nativeOutput.nNumberOfOutputBuffers; index++)
             {
                 CM_Buffer nativeBuffer = (CM_Buffer)Marshal.PtrToStructure(
-                    nativeOutbut.buffers + (index * Marshal.SizeOf(typeof(CM_Buffer))),
+                    nativeOutput.buffers + (index * Marshal.SizeOf(typeof(CM_Buffer))),
                     typeof(CM_Buffer));
                 buffers[index] = ConversionMethods.CopyToManaged(nativeBuffer);
             }
-            NativeMethods.cm_release_output_buffer(ref nativeOutbut);
+            NativeMethods.cm_release_output_buffer(ref nativeOutput);
         }
 
         /// <summary>
