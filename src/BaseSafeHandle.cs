@@ -24,7 +24,7 @@ namespace Selvivio
             : base(IntPtr.Zero, true)
         {
             base.SetHandle(handle);
-            _destroyHandle = new DestroyHandle(destroyHandle);
+            _destroyHandle = destroyHandle;
         }
 
         /// <summary>

@@ -29,9 +29,9 @@ namespace Selvivio.SkeletonTracking
 
                 // The x, y and confidence arrays each hold numKeyPoints floats and are read at the
                 // same index j.
-                float* keypointsXPtr = (float*)((IntPtr)nativeKeypoints.keypoints_coord_x).ToPointer();
-                float* keypointsYPtr = (float*)((IntPtr)nativeKeypoints.keypoints_coord_y).ToPointer();
-                float* confidencesPtr = (float*)((IntPtr)nativeKeypoints.confidences).ToPointer();
+                float* keypointsXPtr = (float*)nativeKeypoints.keypoints_coord_x.ToPointer();
+                float* keypointsYPtr = (float*)nativeKeypoints.keypoints_coord_y.ToPointer();
+                float* confidencesPtr = (float*)nativeKeypoints.confidences.ToPointer();
                 for (int j = 0; j < numKeypoints; j++)
                 {
                     Api.Coordinate keypoint = new Api.Coordinate
