@@ -26,8 +26,8 @@ namespace Selvivio
         {
             // If creation fails, ErrorHandler throws before a SafeHandle is built, so Handle stays
             // null.
-            IntPtr temp = IntPtr.Zero;
-            ReturnCode returnCode = NativeMethods.cm_create_handle(out temp, plugin, licenseKeyFile, activationKeyFile);
+            IntPtr handle = IntPtr.Zero;
+            ReturnCode returnCode = NativeMethods.cm_create_handle(out handle, plugin, licenseKeyFile, activationKeyFile);
             // Only CM_FILE_DOES_NOT_EXIST gets an extra console hint. The exception below is
             // thrown for every failure code.
             if (returnCode == ReturnCode.CM_FILE_DOES_NOT_EXIST)
@@ -35,7 +35,7 @@ namespace Selvivio
                 Console.WriteLine("Activation key does not exist. Please try again with a valid key.");
             }
             ErrorHandler.Handle(returnCode);
-            this.Handle = new CM_SafeHandle(temp);
+            this.Handle = new CM_SafeHandle(handle);
         }
 
         /// <summary>
@@ -46,10 +46,10 @@ namespace Selvivio
         {
             // The returned CM_AsyncRequestHandle owns the native async handle. Release it with
             // Dispose or DisposeAsyncRequestHandle.
-            IntPtr temp = IntPtr.Zero;
+            IntPtr asyncRequestHandle = IntPtr.Zero;
             ErrorHandler.Handle(NativeMethods.cm_create_async_inference_handle(
-                this.Handle, out temp));
-            return new CM_AsyncRequestHandle(temp);
+                this.Handle, out asyncRequestHandle));
+            return new CM_AsyncRequestHandle(asyncRequestHandle);
         }
 
         /// <summary>

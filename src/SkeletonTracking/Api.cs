@@ -31,8 +31,8 @@ namespace Selvivio.SkeletonTracking
         /// <param name="activationKeyFolder">Path to folder which contains activation file selvivio_skeleton_tracking.cmkey .</param>
         public Api(string activationKeyFolder, TrackingOptions trackingOptions = null)
         {
-            IntPtr temp = IntPtr.Zero;
-            ReturnCode returnCode = SkeletonTrackingNativeMethods.cm_skel_create_handle(out temp, activationKeyFolder);
+            IntPtr handle = IntPtr.Zero;
+            ReturnCode returnCode = SkeletonTrackingNativeMethods.cm_skel_create_handle(out handle, activationKeyFolder);
             // Missing and invalid keys print the same hint. ErrorHandler then throws with the
             // specific code.
             if (returnCode == ReturnCode.CM_FILE_DOES_NOT_EXIST || returnCode == ReturnCode.CM_INVALID_ACTIVATION_KEY)
@@ -40,7 +40,7 @@ namespace Selvivio.SkeletonTracking
                 Console.WriteLine("Activation key does not exist. Please try again with a valid key.");
             }
             ErrorHandler.Handle(returnCode);
-            this.Handle = new CM_SafeSkeletonTrackingHandle(temp);
+            this.Handle = new CM_SafeSkeletonTrackingHandle(handle);
             this.trackingHistorySkelBuffers = new SortedDictionary<int, TrackingContext>();
             this.trackingOptions = trackingOptions;
         }
@@ -123,9 +123,9 @@ namespace Selvivio.SkeletonTracking
         {
             // The returned handle owns the native async request. Release it with Dispose or
             // DisposeAsyncRequestHandle.
-            IntPtr temp = IntPtr.Zero;
-            ErrorHandler.Handle(SkeletonTrackingNativeMethods.cm_skel_create_async_request_handle(this.Handle, out temp));
-            return new CM_SkeletonTrackingAsyncRequestHandle(temp);
+            IntPtr asyncRequestHandle = IntPtr.Zero;
+            ErrorHandler.Handle(SkeletonTrackingNativeMethods.cm_skel_create_async_request_handle(this.Handle, out asyncRequestHandle));
+            return new CM_SkeletonTrackingAsyncRequestHandle(asyncRequestHandle);
         }
 
         /// <summary>

@@ -13,9 +13,9 @@ namespace Selvivio.SkeletonTracking
         /// </summary>
         public TrackingContext()
         {
-            IntPtr temp = IntPtr.Zero;
-            ErrorHandler.Handle(SkeletonTrackingNativeMethods.cm_skel_create_tracking_context(out temp));
-            this.Handle = new CM_SKEL_TrackingContextHandle(temp);
+            IntPtr trackingContextHandle = IntPtr.Zero;
+            ErrorHandler.Handle(SkeletonTrackingNativeMethods.cm_skel_create_tracking_context(out trackingContextHandle));
+            this.Handle = new CM_SKEL_TrackingContextHandle(trackingContextHandle);
         }
 
         /// <summary>
@@ -33,9 +33,9 @@ namespace Selvivio.SkeletonTracking
             int numTeachInPerPerson,
             int forceCloudTrackingEveryXFrames)
         {
-            IntPtr temp = IntPtr.Zero;
+            IntPtr trackingContextHandle = IntPtr.Zero;
             ErrorHandler.Handle(SkeletonTrackingNativeMethods.cm_skel_create_tracking_context_options(
-                out temp,
+                out trackingContextHandle,
                 trackingMetric,
                 maxFramesIdKeepalive,
                 trackingMethod,
@@ -44,7 +44,7 @@ namespace Selvivio.SkeletonTracking
                 minKeypointConfidence,
                 numTeachInPerPerson,
                 forceCloudTrackingEveryXFrames));
-            this.Handle = new CM_SKEL_TrackingContextHandle(temp);
+            this.Handle = new CM_SKEL_TrackingContextHandle(trackingContextHandle);
         }
     }
 }
