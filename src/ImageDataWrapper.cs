@@ -103,14 +103,13 @@ namespace Selvivio
             {
                 selvivioImage.data = Marshal.AllocHGlobal(
                     (height * width) * selvivioImage.nChannels);
-                IntPtr src = data;
                 int srcStride = width * channels;
                 int dstStride = (selvivioImage.nChannels * width);
                 for (int i = 0; i < height; i++)
                 {
                     NativeMethods.memcpy(
                         selvivioImage.data + (i * dstStride),
-                        (src + (i * srcStride)),
+                        (data + (i * srcStride)),
                         (width * selvivioImage.nChannels));
                 }
             }
