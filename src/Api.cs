@@ -202,7 +202,7 @@ namespace Selvivio
 
         /// <summary>
         /// Release the output buffers.
-        /// Must be used only with CM_OutputBuffer generated using cm_wait_for_result_native.
+        /// Must be used only with CM_OutputBuffer generated using WaitForResultNative.
         /// </summary>
         /// <param name="nativeOutputBuffer">The output buffer.</param>
         public void ReleaseOutputBuffer(ref CM_OutputBuffer nativeOutputBuffer)

@@ -196,7 +196,7 @@ namespace Selvivio.SkeletonTracking
         /// <param name="skeletons">The skeletons identified in the image.</param>
         /// <param name="pipelineID">The ID of the tracking pipeline. This is an arbitrary value identifying which tracking context is used by the tracking API.
         /// This allows detecting which skeletons are the same or similar to previous image frames.</param>
-        /// /// <param name="forceCloudTracking">Boolean value to force cloud tracking for a given image/experimental feature</param>
+        /// <param name="forceCloudTracking">Boolean value to force cloud tracking for a given image/experimental feature</param>
         public void RunSkeletonTracking(
            ImageDataWrapper imgWrapper,
            int nNetworkHeight,
@@ -334,7 +334,7 @@ namespace Selvivio.SkeletonTracking
         /// <param name="timeout">The time (in milliseconds) to be waited for the results.
         /// </param>
         /// <param name="skeletons">The resulting body poses from the async call specified by the async handle.</param>
-        /// /// <param name="pipelineID">The ID of the tracking pipeline. 
+        /// <param name="pipelineID">The ID of the tracking pipeline. 
         /// This is an arbitrary value identifying which tracking context is used by the tracking API.
         /// This allows detecting which skeletons are the same or similar to previous image frames.</param>
         public void WaitForSkeletonResults(
@@ -362,10 +362,10 @@ namespace Selvivio.SkeletonTracking
         /// <param name="timeout">The time (in milliseconds) to be waited for the results.
         /// </param>
         /// <param name="skeletons">The resulting body poses from the async call specified by the async handle.</param>
-        /// /// <param name="pipelineID">The ID of the tracking pipeline. 
+        /// <param name="pipelineID">The ID of the tracking pipeline. 
         /// This is an arbitrary value identifying which tracking context is used by the tracking API.
         /// This allows detecting which skeletons are the same or similar to previous image frames.</param>
-        /// /// <param name="forceCloudTracking">Boolean value to force cloud tracking for a given image/experimental feature</param>
+        /// <param name="forceCloudTracking">Boolean value to force cloud tracking for a given image/experimental feature</param>
         public void WaitForSkeletonResultsAndTrack(
             ref Bitmap inputImage,
             CM_SkeletonTrackingAsyncRequestHandle asyncRequestHandle,
